@@ -2,7 +2,7 @@
 // Only what the launcher calls: GET /api/state and the page it opens, on 127.0.0.1:5177.
 const http = require("http");
 
-const state = { uiBuild: "pgm-pvw-v2-guides-art", startedAt: new Date().toISOString() };
+const state = { uiBuild: "pgm-pvw-v2-guides-art" };
 
 http.createServer((request, response) => {
   const path = request.url.split("?")[0];
