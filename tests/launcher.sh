@@ -52,7 +52,7 @@ test_wrong_build() {
     fuser -k 5177/tcp >/dev/null 2>&1
     sleep 1
     (node -e 'require("http").createServer((q, r) => r.end("{\"uiBuild\":\"otra\"}")).listen(5177, "127.0.0.1")' &)
-    until curl -s http://127.0.0.1:5177/api/state >/dev/null; do sleep 0.2; done
+    timeout 10 sh -c "until curl -s http://127.0.0.1:5177/api/state >/dev/null; do sleep 0.2; done"
     new_logs
     run_to_box $exe
     [ $? = 1 ] && grep -q "version esperada" "$logs/launcher-error.log"
