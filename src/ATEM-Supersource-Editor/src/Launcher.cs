@@ -149,7 +149,7 @@ internal static class Launcher
         {
             try
             {
-                string processPath = process.MainModule == null ? null : process.MainModule.FileName;
+                string processPath = process.MainModule?.FileName;
                 if (string.IsNullOrEmpty(processPath))
                 {
                     continue;
