@@ -72,7 +72,7 @@ internal static class Launcher
             WriteLog(logPath, "Arrancando servidor local");
             StartServer(root, node, server, logRoot);
 
-            for (int index = 0; index < 60; index++)
+            for (int attempt = 0; attempt < 60; attempt++)
             {
                 Thread.Sleep(250);
                 if (ServerIsReady())
